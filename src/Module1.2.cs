@@ -9,7 +9,7 @@ using System.Runtime.CompilerServices;
 
 namespace BUS
 {
-    internal sealed partial class Module1
+    internal static partial class Module1
     {
         /// <summary>
         /// Maps each row from standard-normal space and sets g = ln Φ(u_last) − log-likelihood −
@@ -237,7 +237,7 @@ namespace BUS
                 }
                 else
                 {
-                    int[] node_failed = index_sorted.OrderBy(x => Guid.NewGuid()).Take(block).ToArray();
+                    int[] node_failed = index_sorted.Take(block).OrderBy(x => Guid.NewGuid()).ToArray();
                     double[,] Seed = new double[checked(block - 1 + 1), varLen + 1];
                     double[] gSeed = new double[checked(block - 1 + 1)];
                     int end2 = checked(block - 1);
@@ -535,7 +535,7 @@ namespace BUS
                             num4 = checked(num4 + Module1.Heaviside(num - g[j * adress2 + k - 1]) * Module1.Heaviside(num - g[j * adress2 + k + i - 1]));
                     }
                     adress10 = 1d / checked(n_l - i * adress) * num4 - Math.Pow(pf0, 2d);
-                    List.Add((1d - i * psub) * adress10 / adress10);
+                    List.Add((1d - i * psub) * adress10 / (pf0 * (1d - pf0)));
                 }
                 // Lag 0 is skipped. Gamma is twice the sum over lags 1 to round(1/psub − 1), which
                 // inflates the independent-sample COV in the next line.
@@ -599,7 +599,7 @@ namespace BUS
                 u2 = 3.141592653589793 / (Math.Sqrt(6.0) * sigma);
                 num4 = mu + 0.5772156649 / u2;
                 alfa2 = num4;
-                utoz = alfa2 + Math.Log(-Math.Log(1.0 - ExcelFunctions.NormSDist(ExcelFunctions.NormSDist(num)))) / u2;
+                utoz = alfa2 + Math.Log(-Math.Log(1.0 - ExcelFunctions.NormSDist(num))) / u2;
             }
             else
             if (distri == 5d)
@@ -943,6 +943,24 @@ namespace BUS
                 }
             }
             return return_arr;
+        }
+
+        private static Random ad;
+
+        /// <summary>
+        /// Element-wise a − b.
+        /// </summary>
+        public static double[] SubtractArrays(double[] a, double[] b)
+        {
+            return a.Zip(b, (x, y) => x - y).ToArray();
+        }
+
+        /// <summary>
+        /// The sum of the squares of the entries.
+        /// </summary>
+        public static double SumOfSquares(double[] x)
+        {
+            return x.Sum(v => v * v);
         }
     }
 

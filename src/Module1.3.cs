@@ -5,6 +5,7 @@ namespace BUS
 {
     internal static partial class Module1
     {
+        private static Random af;
 
         public static double generator_uni(double Lbound, double ubound)
         {

@@ -1,5 +1,7 @@
 using System;
 using System.Linq;
+using MathNet.Numerics;
+using MathNet.Numerics.LinearAlgebra;
 using Microsoft.VisualBasic;
 using Microsoft.VisualBasic.CompilerServices;
 
@@ -118,7 +120,7 @@ namespace BUS
                 int boundLast;
                 boundLast = Conversion.Int(2 * (segmentCount + 1) - 1);
                 for (int k = 0; k <= boundLast; k++)
-                    segmentBounds[k] = (int)Math.Round(dat4[4, k]);
+                    segmentBounds[k] = (int)Math.Round(dat4[5, k]);
             }
 
             // Index 38 is the last point of each stage's time grid. Many arrays have one spare row
@@ -625,25 +627,25 @@ namespace BUS
                             }
 
                             {
-                                // In the segmented path the solver output is read with no offset.
-                                // Each segment fills only its own layer columns.
-                                for (int row = 0; row <= pressureGrid.GetLength(0) - 1; row++)
+                                // As in the single-solve path, the solver output is read one row
+                                // and one column in. Each segment fills only its own layer columns.
+                                for (int row = 0; row <= timePoints.GetLength(0) - 1; row++)
                                 {
                                     for (int layer = segment.bl; layer <= segEnd; layer++)
-                                        pressureGrid[row, layer] = spectral[row, layer - segment.bl];
+                                        pressureGrid[row, layer] = spectral[row + 1, layer - segment.bl + 1];
                                 }
                             }
 
                             if (appendPoints == 1)
                             {
-                                for (int row = 0; row <= pressureGrid.GetLength(0) - 1; row++)
+                                for (int row = 0; row <= timePoints.GetLength(0) - 1; row++)
                                 {
                                     for (int k = 0; k <= Information.UBound(segPoints); k++)
                                     {
                                         // Depth results are written after the layer columns.
                                         // pointOffset advances by the number of points written, so
                                         // columns from different segments do not overlap.
-                                        pressureGrid[row, layerCount + pointOffset + k] = spectral[row, segLayerCount + k];
+                                        pressureGrid[row, layerCount + pointOffset + k] = spectral[row + 1, segLayerCount + k + 2];
                                     }
                                 }
 
@@ -971,6 +973,203 @@ namespace BUS
             res_s = concat_v(settlementPart1, settlementPart2);
             double[] pressurePart = concat_v(pressureSum1, pressureSum2);
             res_p = concat_v(pressurePart, pressureSum3);
+        }
+
+        /// <summary>
+        /// VB-style Min with an untyped result: b only when it is smaller than a, else a.
+        /// </summary>
+        public static object Min(double a, double b)
+        {
+            return b < a ? b : a;
+        }
+
+        /// <summary>
+        /// VB-style Max with an untyped result: b only when it is greater than a, else a, so
+        /// Max(0, NaN) is 0.
+        /// </summary>
+        public static object Max(double a, double b)
+        {
+            return b > a ? b : a;
+        }
+
+        /// <summary>
+        /// The depth of the top of each layer, shared by the segments of simplified_b.
+        /// </summary>
+        public sealed class w
+        {
+            public double[] bj;
+
+            public w(w other)
+            {
+                if (other != null)
+                    bj = other.bj;
+            }
+        }
+
+        /// <summary>
+        /// A segment of simplified_b: the layer depths and the segment's first layer.
+        /// </summary>
+        public sealed class aa
+        {
+            public w bm;
+            public int bl;
+
+            public aa(aa other)
+            {
+                if (other != null)
+                {
+                    bm = other.bm;
+                    bl = other.bl;
+                }
+            }
+
+            // The depth measured from the top of the segment.
+            public double bn(double depth)
+            {
+                return depth - bm.bj[bl];
+            }
+        }
+
+        /// <summary>
+        /// Drain factor μ of equal-strain radial consolidation, with n = re/rw and y = r/rw:
+        /// 1/(n²(n² − 1)) · ∫ from 1 to n of (kh/k(y)) · (n² − y²)² / y dy. smearRatio(y) gives
+        /// kh/k inside the smear zone y &lt; s; beyond it, and beyond the cell's edge n, k is kh.
+        /// </summary>
+        private static double DrainFactor(double n, double s, Func<double, double> smearRatio)
+        {
+            double edge = Math.Min(s, n);
+            Func<double, double> cell = y => Math.Pow(n * n - y * y, 2d) / y;
+            double integral = Integrate.GaussLegendre(y => smearRatio(y) * cell(y), 1d, edge, 128) + Integrate.GaussLegendre(cell, edge, n, 128);
+            return integral / (n * n * (n * n - 1d));
+        }
+
+        // Ideal drain, no smear.
+        public static double MuI(double n, double s, double kap)
+        {
+            return DrainFactor(n, 1d, y => 1d);
+        }
+
+        // Constant smear zone: k = kh/kap for y < s.
+        public static double MuC(double n, double s, double kap)
+        {
+            return DrainFactor(n, s, y => kap);
+        }
+
+        // Linear smear zone: k rises from kh/kap at the drain to kh at y = s.
+        public static double MuL(double n, double s, double kap)
+        {
+            return DrainFactor(n, s, y => 1d / (1d / kap + (1d - 1d / kap) * (y - 1d) / (s - 1d)));
+        }
+
+        // Parabolic smear zone, level with kh at y = s.
+        public static double muP(double n, double s, double kap)
+        {
+            return DrainFactor(n, s, y => 1d / (1d - (1d - 1d / kap) * Math.Pow((s - y) / (s - 1d), 2d)));
+        }
+
+        // Linear smear zones that overlap those of the neighbouring drains (s > n): the line of
+        // MuL, cut at the cell's edge, so k never gets back to kh.
+        public static double muLX(double n, double s, double kap)
+        {
+            return MuL(n, s, kap);
+        }
+
+        /// <summary>
+        /// Spectral solution for the excess pore pressure under a unit load in layered soil, with
+        /// vertical flow and radial flow to drains. With Z = depth/H, layer l between Zs[l] and
+        /// Zs[l + 1] with the ratios kv, kh and mv:
+        /// mv·∂u/∂t = dTv·∂/∂Z(kv·∂u/∂Z) − dTh·kh·u + mv·dσ/dt, σ = t/tc up to tc and 1 after (tc = 0:
+        /// applied at once). u = Σ A_i(t)·sin(m_i·Z), drained at the top, and at the base too when
+        /// drn is 2. Rows: a header row (zeros), then one row per time: the time, the average u of
+        /// each layer (u at its depth for a layer of zero thickness), the average u over the whole
+        /// depth, u at each depth z, and a spare column.
+        /// </summary>
+        public static object SPECCON(double dTv, double dTh, int drn, double tc, int neig, double[] h, double[] kv, double[] kh, double[] mv, double[] t, double[] z)
+        {
+            Module1.dTv = dTv;
+            Module1.dTh = dTh;
+            Module1.drn = drn;
+            Module1.tc = tc;
+            eigs = neig;
+            nlay = h.Length;
+            double depth = h.Sum();
+            for (int layer = 0; layer <= nlay - 1; layer++)
+            {
+                Zs[layer + 1] = Zs[layer] + h[layer] / depth;
+                kvs[layer] = kv[layer];
+                ets[layer] = kh[layer];
+                mvs[layer] = mv[layer];
+            }
+
+            m = new double[eigs];
+            for (int i = 0; i <= eigs - 1; i++)
+                m[i] = drn == 2 ? (i + 1) * Math.PI : (2 * i + 1) * Math.PI / 2d;
+
+            // mm is Γ, mp is Ψ and theta is θ, each integral taken over every layer in closed form.
+            mm = new double[eigs, eigs];
+            mp = new double[eigs, eigs];
+            double[] theta = new double[eigs];
+            for (int layer = 0; layer <= nlay - 1; layer++)
+            {
+                for (int i = 0; i <= eigs - 1; i++)
+                {
+                    theta[i] += mvs[layer] * SinIntegral(m[i], Zs[layer], Zs[layer + 1]);
+                    for (int j = 0; j <= eigs - 1; j++)
+                    {
+                        double minus = CosIntegral(m[i] - m[j], Zs[layer], Zs[layer + 1]);
+                        double plus = CosIntegral(m[i] + m[j], Zs[layer], Zs[layer + 1]);
+                        mm[i, j] += mvs[layer] * (minus - plus) / 2d;
+                        mp[i, j] += dTv * kvs[layer] * m[i] * m[j] * (minus + plus) / 2d;
+                        if (dTh != 0d)
+                            mp[i, j] += dTh * ets[layer] * (minus - plus) / 2d;
+                    }
+                }
+            }
+
+            var gammaInverse = Matrix<double>.Build.DenseOfArray(mm).Inverse();
+            var evd = (gammaInverse * Matrix<double>.Build.DenseOfArray(mp)).Evd();
+            vals = evd.EigenValues.Select(e => e.Real).ToArray();
+            var start = evd.EigenVectors.Inverse() * gammaInverse * Vector<double>.Build.DenseOfArray(theta);
+
+            double[,] result = new double[t.Length + 1, nlay + z.Length + 3];
+            for (int row = 0; row <= t.Length - 1; row++)
+            {
+                var decay = Vector<double>.Build.Dense(eigs, i =>
+                {
+                    double lambda = vals[i];
+                    if (tc == 0d)
+                        return Math.Exp(-lambda * t[row]) * start[i];
+                    if (t[row] <= tc)
+                        return (1d - Math.Exp(-lambda * t[row])) / (lambda * tc) * start[i];
+                    return (Math.Exp(-lambda * (t[row] - tc)) - Math.Exp(-lambda * t[row])) / (lambda * tc) * start[i];
+                });
+                var A = evd.EigenVectors * decay;
+
+                result[row + 1, 0] = t[row];
+                for (int layer = 0; layer <= nlay - 1; layer++)
+                {
+                    if (Zs[layer + 1] > Zs[layer])
+                        result[row + 1, layer + 1] = Enumerable.Range(0, eigs).Sum(i => A[i] * SinIntegral(m[i], Zs[layer], Zs[layer + 1])) / (Zs[layer + 1] - Zs[layer]);
+                    else
+                        result[row + 1, layer + 1] = Enumerable.Range(0, eigs).Sum(i => A[i] * Math.Sin(m[i] * Zs[layer]));
+                }
+                result[row + 1, nlay + 1] = Enumerable.Range(0, eigs).Sum(i => A[i] * SinIntegral(m[i], 0d, 1d));
+                for (int k = 0; k <= z.Length - 1; k++)
+                    result[row + 1, nlay + 2 + k] = Enumerable.Range(0, eigs).Sum(i => A[i] * Math.Sin(m[i] * z[k] / depth));
+            }
+            return result;
+        }
+
+        // The integral of cos(c·Z) from z1 to z2.
+        private static double CosIntegral(double c, double z1, double z2)
+        {
+            return c == 0d ? z2 - z1 : (Math.Sin(c * z2) - Math.Sin(c * z1)) / c;
+        }
+
+        // The integral of sin(c·Z) from z1 to z2.
+        private static double SinIntegral(double c, double z1, double z2)
+        {
+            return (Math.Cos(c * z1) - Math.Cos(c * z2)) / c;
         }
     }
 }

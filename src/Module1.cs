@@ -227,7 +227,7 @@ namespace BUS
             strTemp = dat4File.ReadLine();
             Tmp2 = Regex.Split(strTemp.Trim(), @"\s+");
             int mea_N = (int)Convert.ToInt64(Tmp2[0]);
-            double[] mea_t = new double[mea_N];
+            double[] mea_t = new double[2 * (mea_N + 1)];
             int[] ndat = new int[mea_N + 1];
 
             if(mea_N != 0)
@@ -519,7 +519,7 @@ namespace BUS
 
                     random = new Random();
 
-                    var objIndex = Enumerable.Range(0, bj.Length)
+                    var objIndex = Enumerable.Range(0, s)
                                 .OrderBy(x => random.Next())
                                 .Take(s)
                                 .ToArray();
@@ -538,7 +538,7 @@ namespace BUS
                     }
 
                     // Calls a function that generates local samples of fails
-                    generate_failure_samples(objTemp, objG);
+                    pp = generate_failure_samples(objTemp, objG);
 
                     // Convert pp(j, k) To u
                     cx = new double[pp.GetLength(0), varLen];
@@ -659,6 +659,28 @@ namespace BUS
 
             Console.WriteLine(n_likelihood);
             return cx;
+        }
+
+        /// <summary>
+        /// rows × cols independent standard-normal draws from rng.
+        /// </summary>
+        public static double[,] GenerateRandomMatrix(MersenneTwister rng, int rows, int cols)
+        {
+            double[,] result = new double[rows, cols];
+            for (int i = 0; i < rows; i++)
+                for (int j = 0; j < cols; j++)
+                    result[i, j] = NextGaussian(rng);
+            return result;
+        }
+    }
+
+    /// <summary>
+    /// The Mersenne Twister of MathNet.Numerics, seeded with the unsigned seed that BUS passes.
+    /// </summary>
+    public class MersenneTwister : MathNet.Numerics.Random.MersenneTwister
+    {
+        public MersenneTwister(uint seed) : base((int)seed)
+        {
         }
     }
 }

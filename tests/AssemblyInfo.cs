@@ -1,0 +1,2 @@
+// Module1 keeps all its state in static fields, so the tests run one at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]

@@ -1,0 +1,38 @@
+using System;
+using System.IO;
+using System.Linq;
+using Xunit;
+
+namespace BUS.Tests
+{
+    public class BusRunTests
+    {
+        [Fact]
+        public void MainWritesPosteriorSamplesFromTheFailureDomain()
+        {
+            string folder = Example.Run(200);
+
+            double[][] rows = File.ReadAllLines(Path.Combine(folder, "XX10.res"))
+                .Select(line => line.Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(double.Parse).ToArray())
+                .ToArray();
+            Assert.True(rows.Length >= 200);
+            Assert.All(rows, row => Assert.Equal(21, row.Length));
+            // a, a2 and a3 are uniform between the bounds in bus.txt.
+            Assert.All(rows, row => Assert.InRange(row[18], 5d, 15d));
+            Assert.All(rows, row => Assert.InRange(row[19], 0.01, 0.07));
+            Assert.All(rows, row => Assert.InRange(row[20], 0.6, 1.4));
+            // The precon factor a3 behind the example's measurements is 1.0.
+            Assert.InRange(rows.Average(row => row[20]), 0.9, 1.1);
+            Assert.True(File.Exists(Path.Combine(folder, "running time.txt")));
+
+            double[,] samples = new double[rows.Length, 21];
+            for (int i = 0; i < rows.Length; i++)
+                for (int j = 0; j < 21; j++)
+                    samples[i, j] = rows[i][j];
+            Module1.likelihood(samples);
+            // Every sample comes from the final level's failure domain, g = ln Φ(u) − L ≤ 0, so
+            // its log-likelihood L is positive; prior draws and unmoved seeds reach about −800.
+            Assert.All(Module1.pdf, logLikelihood => Assert.True(logLikelihood > 0d));
+        }
+    }
+}
