@@ -394,10 +394,10 @@ namespace BUS
         {
             double[,] Failureset;
             int endi = Seed_0.GetLength(0);
-            var Seed_1 = new double[checked(endi + 1), varLen + 1];
+            var Seed_1 = new double[endi, varLen + 1];
 
 
-            var gSeed_1 = new double[checked(endi + 1)];
+            var gSeed_1 = new double[endi];
             int end = checked(endi - 1);
             for (int i = 0; i <= end; i = checked(i + 1))
             {

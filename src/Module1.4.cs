@@ -584,9 +584,9 @@ namespace BUS
                                     // takes all remaining depths.
                                     for (int k = 0; k <= depthPoints.GetLength(0) - 1; k++)
                                     {
-                                        if (depthPoints[k] >= segment.bm.bj[segEnd])
+                                        if (depthPoints[k] >= segment.bm.bj[segEnd + 1])
                                         {
-                                            lastPoint = depthPoints[k] == segment.bm.bj[segEnd] ? k : k - 1;
+                                            lastPoint = depthPoints[k] == segment.bm.bj[segEnd + 1] ? k : k - 1;
                                             break;
                                         }
 
@@ -619,7 +619,7 @@ namespace BUS
                             }
 
                             int segLayerCount = segThickness.Length;
-                            var spectral = (double[,])SPECCON(verticalFactor, radialFactor, (int)Math.Round(segmentDrainage[seg]), rampTime[prior], termCount, segThickness, segCvRatio, segChRatio, segMvRatio, timePoints, segPoints);
+                            var spectral = (double[,])SPECCON(verticalFactor * Math.Pow(totalThickness / segThickness.Sum(), 2d), radialFactor, (int)Math.Round(segmentDrainage[seg]), rampTime[prior], termCount, segThickness, segCvRatio, segChRatio, segMvRatio, timePoints, segPoints);
                             for (int row = 0; row <= spectral.GetLength(0) - 1; row++)
                             {
                                 for (int col = 0; col <= spectral.GetLength(1) - 1; col++)

@@ -508,7 +508,7 @@ namespace BUS
                 {
                     for (j = 0; j <= g.GetLength(0) - 1; j++)
                     {
-                        if (g[j] > gt)
+                        if (g[j] <= 0)
                             numFailed += 1;
                     }
 
@@ -525,8 +525,8 @@ namespace BUS
                                 .ToArray();
                     int[] sampleIndex = objIndex.Select(x => bj[x]).ToArray();
 
-                    double[,] objTemp = new double[s + 1, varLen + 1];
-                    double[] objG = new double[s + 1];
+                    double[,] objTemp = new double[s, varLen + 1];
+                    double[] objG = new double[s];
 
                     for (int i1 = 0; i1 < s; i1++)
                     {

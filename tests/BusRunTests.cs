@@ -15,7 +15,7 @@ namespace BUS.Tests
             double[][] rows = File.ReadAllLines(Path.Combine(folder, "XX10.res"))
                 .Select(line => line.Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(double.Parse).ToArray())
                 .ToArray();
-            Assert.True(rows.Length >= 200);
+            Assert.Equal(200, rows.Length);
             Assert.All(rows, row => Assert.Equal(21, row.Length));
             // a, a2 and a3 are uniform between the bounds in bus.txt.
             Assert.All(rows, row => Assert.InRange(row[18], 5d, 15d));

@@ -9,9 +9,10 @@ namespace BUS.Tests
     {
         private static string ExampleFolder => Path.Combine(AppContext.BaseDirectory, "example");
 
-        private static double[] Settlements(double[,] dat4)
+        private static double[] Settlements(double[,] dat4, out double[] pressure)
         {
-            double[] settlement = null, pressure = null;
+            double[] settlement = null;
+            pressure = null;
             Module1.simplified_b(Example.Load(ExampleFolder, "dat1.txt"), Example.Load(ExampleFolder, "dat2.txt"),
                 Example.Load(ExampleFolder, "dat3.txt"), dat4, ref settlement, ref pressure);
             Assert.Equal(3 * 39 * 2, pressure.Length);
@@ -21,7 +22,7 @@ namespace BUS.Tests
         [Fact]
         public void SimplifiedBGivesGrowingStagedSettlement()
         {
-            double[] settlement = Settlements(Example.Load(ExampleFolder, "dat4.txt"));
+            double[] settlement = Settlements(Example.Load(ExampleFolder, "dat4.txt"), out double[] pressure);
 
             int series = 39 * 2;
             Assert.Equal(4 * series, settlement.Length);
@@ -36,11 +37,18 @@ namespace BUS.Tests
             Assert.True(settlement[series - 1] > settlement[38] + 0.3);
             Assert.True(settlement[series + 38] > settlement[3 * series + 38]);
 
-            // The same layers split into two segments, layers 0 to 4 and 5 to 8, as Main reads them.
+            // The same layers split into two segments, layers 0 to 3 (0 to 5 m) and 4 to 8, as Main
+            // reads them; 4.5 m lies in segment 0's last layer. The drained boundary at 5 m speeds
+            // up consolidation: the pore pressure at 4.5 m drops well below the single case's, the
+            // 10 m series stays close to it, and the settlement never falls behind.
             Example.Run(50, folder => File.WriteAllText(Path.Combine(folder, "dat4.txt"),
-                "3 0 0 0\n2.0 4.5 10.0 0\n3 0 0 0\n0 3 6 0\n1 0 0 0\n0 4 5 8\n"));
-            double[] split = Settlements(Module1.dat4);
-            Assert.All(Enumerable.Range(0, settlement.Length), i => Assert.InRange(split[i] - settlement[i], -0.03, 0.03));
+                "3 0 0 0\n2.0 4.5 10.0 0\n3 0 0 0\n0 3 6 0\n1 0 0 0\n0 3 4 8\n"));
+            double[] split = Settlements(Module1.dat4, out double[] splitPressure);
+            Assert.All(Enumerable.Range(0, settlement.Length), i => Assert.True(split[i] - settlement[i] > -0.002));
+            Assert.All(Enumerable.Range(series, series), i => Assert.True(splitPressure[i] - pressure[i] < 1d));
+            Assert.True(Enumerable.Range(series, series).Min(i => splitPressure[i] - pressure[i]) < -5d);
+            Assert.All(Enumerable.Range(2 * series, series), i => Assert.InRange(splitPressure[i] - pressure[i], -1d, 1d));
+            Assert.True(splitPressure.Skip(2 * series).Max() > 5d);
         }
 
         [Fact]
