@@ -25,11 +25,7 @@ namespace BUS.Tests
             Assert.InRange(rows.Average(row => row[20]), 0.9, 1.1);
             Assert.True(File.Exists(Path.Combine(folder, "running time.txt")));
 
-            double[,] samples = new double[rows.Length, 21];
-            for (int i = 0; i < rows.Length; i++)
-                for (int j = 0; j < 21; j++)
-                    samples[i, j] = rows[i][j];
-            Module1.likelihood(samples);
+            Module1.likelihood(Module1.ListTo2DArray(rows.ToList()));
             // Every sample comes from the final level's failure domain, g = ln Φ(u) − L ≤ 0, so
             // its log-likelihood L is positive; prior draws and unmoved seeds reach about −800.
             Assert.All(Module1.pdf, logLikelihood => Assert.True(logLikelihood > 0d));

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 
 namespace BUS.Tests
 {
@@ -33,12 +34,7 @@ namespace BUS.Tests
 
         public static double[,] Load(string folder, string name)
         {
-            double[][] rows = Module1.LoadData(Path.Combine(folder, name));
-            double[,] result = new double[rows.Length, rows[0].Length];
-            for (int r = 0; r < rows.Length; r++)
-                for (int c = 0; c < rows[0].Length; c++)
-                    result[r, c] = rows[r][c];
-            return result;
+            return Module1.ListTo2DArray(Module1.LoadData(Path.Combine(folder, name)).ToList());
         }
     }
 }

@@ -46,11 +46,7 @@ namespace BUS.Tests
         {
             Example.Run(50);
             const double limit = 400;
-            var random = new Random(1);
-            double[,] u = new double[2000, Module1.varLen + 1];
-            for (int i = 0; i < u.GetLength(0); i++)
-                for (int j = 0; j <= Module1.varLen; j++)
-                    u[i, j] = Module1.NextGaussian(random);
+            double[,] u = Module1.GenerateRandomMatrix(new MersenneTwister(1), 2000, Module1.varLen + 1);
             double direct = Module1.Pfun_inner(u, limit).Count(g => g > 0) / (double)u.GetLength(0);
             Assert.InRange(direct, 0.005, 0.02);
 
