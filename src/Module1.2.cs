@@ -787,9 +787,10 @@ namespace BUS
             }
             Module1.likelihood(U2);
 
+            Module1.g = new double[checked(Information.UBound(Module1.pdf, 1) + 1)];
             int endk = Information.UBound(Module1.pdf, 1);
             for (int i = 0; i <= endk; i = checked(i + 1))
-                Module1.g[i] = Module1.pdf[0] - Math.Log(ExcelFunctions.NormSDist(u[i, checked(Information.UBound(Module1.mu, 1) - 1)])) - level;
+                Module1.g[i] = Module1.pdf[i] - Math.Log(ExcelFunctions.NormSDist(u[i, checked(Information.UBound(Module1.mu, 1) + 1)])) - level;
         }
 
         /// <summary>

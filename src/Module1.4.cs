@@ -192,9 +192,9 @@ namespace BUS
             double[] pressureSum1 = new double[(lastStep + 1) * stageCount - 1 + 1];
             double[] pressureSum2 = new double[(lastStep + 1) * stageCount - 1 + 1];
             double[] pressureSum3 = new double[(lastStep + 1) * stageCount - 1 + 1];
-            stagePressure1 = new double[(lastStep + 1) * stageCount - 1 + 1, layerCount - 1 + 1];
-            double[,] stagePressure2 = new double[(lastStep + 1) * stageCount - 1 + 1, layerCount - 1 + 1];
-            double[,] stagePressure3 = new double[(lastStep + 1) * stageCount - 1 + 1, layerCount - 1 + 1];
+            stagePressure1 = new double[(lastStep + 1) * stageCount - 1 + 1, stageCount - 1 + 1];
+            double[,] stagePressure2 = new double[(lastStep + 1) * stageCount - 1 + 1, stageCount - 1 + 1];
+            double[,] stagePressure3 = new double[(lastStep + 1) * stageCount - 1 + 1, stageCount - 1 + 1];
             double[,] stageSettlement1 = new double[(lastStep + 1) * stageCount + 1, stageCount + 1];
             double[,] stageSettlement2 = new double[(lastStep + 1) * stageCount + 1, stageCount + 1];
             double[,] stageSettlement3 = new double[(lastStep + 1) * stageCount + 1, stageCount + 1];
@@ -393,7 +393,8 @@ namespace BUS
                                         creepTime[step, sub] = double.NaN;
                                     }
 
-                                    if ((subRefTime[sub] + creepTime[step, sub]) / subRefTime[sub] <= 0d)
+                                    // A NaN creep time, the marker above, also gives zero.
+                                    if (!((subRefTime[sub] + creepTime[step, sub]) / subRefTime[sub] > 0d))
                                         creepStrainTotal[step, sub] = 0d;
                                     else
                                         creepStrainTotal[step, sub] = subCalpha[sub] / subVoidTerm[sub] * Math.Log10((subRefTime[sub] + creepTime[step, sub]) / subRefTime[sub]);

@@ -9,11 +9,11 @@ namespace BUS.Tests
     {
         private static string ExampleFolder => Path.Combine(AppContext.BaseDirectory, "example");
 
-        private static double[] Settlements(double[,] dat4, out double[] pressure)
+        private static double[] Settlements(double[,] dat4, out double[] pressure, double[,] dat2 = null)
         {
             double[] settlement = null;
             pressure = null;
-            Module1.simplified_b(Example.Load(ExampleFolder, "dat1.txt"), Example.Load(ExampleFolder, "dat2.txt"),
+            Module1.simplified_b(Example.Load(ExampleFolder, "dat1.txt"), dat2 ?? Example.Load(ExampleFolder, "dat2.txt"),
                 Example.Load(ExampleFolder, "dat3.txt"), dat4, ref settlement, ref pressure);
             Assert.Equal(3 * 39 * 2, pressure.Length);
             return settlement;
@@ -49,6 +49,31 @@ namespace BUS.Tests
             Assert.True(Enumerable.Range(series, series).Min(i => splitPressure[i] - pressure[i]) < -5d);
             Assert.All(Enumerable.Range(2 * series, series), i => Assert.InRange(splitPressure[i] - pressure[i], -1d, 1d));
             Assert.True(splitPressure.Skip(2 * series).Max() > 5d);
+
+            // Layer 0 without creep (Calpha 0) adds none once half the time passes its reference
+            // time: every settlement stays finite, and the last one ends below the example's.
+            double[,] noCreepDat2 = Example.Load(ExampleFolder, "dat2.txt");
+            noCreepDat2[0, 4] = 0;
+            double[] noCreep = Settlements(Example.Load(ExampleFolder, "dat4.txt"), out _, noCreepDat2);
+            Assert.All(noCreep, value => Assert.True(double.IsFinite(value)));
+            Assert.True(noCreep[series - 1] < settlement[series - 1]);
+
+            // Three loads on the first two layers: more stages than layers, each load adding to
+            // the last.
+            double[,] dat1 = Example.Load(ExampleFolder, "dat1.txt");
+            dat1[0, 0] = 2;
+            double[] threeStages = null, threeStagePressure = null;
+            Module1.simplified_b(dat1, Example.Load(ExampleFolder, "dat2.txt"),
+                Rows("3 0 0 0 0 0 0\n40 10 100 40 0 0 0\n80 10 150 40 100 0 0\n120 10 150 40 200 0 0\n10 1 9.81 0 0 0 0\n1.0 0.05 3 3 1 0 0\n1.0 0.05 3 3 1 0 1"),
+                Rows("3 0 0\n0.5 1.0 2.0\n3 0 0\n0 1 2\n0 0 0"), ref threeStages, ref threeStagePressure);
+            Assert.Equal(3 * 39 * 3, threeStagePressure.Length);
+            Assert.All(threeStages, value => Assert.True(double.IsFinite(value)));
+            Assert.True(threeStages[38] < threeStages[77] && threeStages[77] < threeStages[116]);
+        }
+
+        private static double[,] Rows(string text)
+        {
+            return Module1.ListTo2DArray(text.Split('\n').Select(line => line.Split(' ').Select(double.Parse).ToArray()).ToList());
         }
 
         [Fact]

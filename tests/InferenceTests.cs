@@ -52,6 +52,12 @@ namespace BUS.Tests
 
             // Subset simulation over two or three levels; seeds from outside a level give ~1e-4.
             Assert.InRange(Module1.prob_fun(limit), direct / 3, direct * 3);
+
+            // Pfun_failure scores each row by its own log-likelihood and its auxiliary last column.
+            double[,] rows = Module1.GenerateRandomMatrix(new MersenneTwister(2), 3, Module1.varLen + 1);
+            Module1.Pfun_failure(limit, rows);
+            Assert.All(Enumerable.Range(0, 3), i => Assert.Equal(
+                Module1.pdf[i] - Math.Log(MathNet.Numerics.ExcelFunctions.NormSDist(rows[i, Module1.varLen])) - limit, Module1.g[i], 9));
         }
 
         [Fact]
