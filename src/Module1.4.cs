@@ -1106,15 +1106,18 @@ namespace BUS
             for (int i = 0; i <= eigs - 1; i++)
                 m[i] = drn == 2 ? (i + 1) * Math.PI : (2 * i + 1) * Math.PI / 2d;
 
-            // mm is Γ, mp is Ψ and theta is θ, each integral taken over every layer in closed form.
+            // mm is Γ, mp is Ψ and theta is θ, each integral taken over every layer in closed form;
+            // layerSin keeps each layer's sine integral for the layer averages below.
             mm = new double[eigs, eigs];
             mp = new double[eigs, eigs];
             double[] theta = new double[eigs];
+            double[,] layerSin = new double[nlay, eigs];
             for (int layer = 0; layer <= nlay - 1; layer++)
             {
                 for (int i = 0; i <= eigs - 1; i++)
                 {
-                    theta[i] += mvs[layer] * SinIntegral(m[i], Zs[layer], Zs[layer + 1]);
+                    layerSin[layer, i] = SinIntegral(m[i], Zs[layer], Zs[layer + 1]);
+                    theta[i] += mvs[layer] * layerSin[layer, i];
                     for (int j = 0; j <= eigs - 1; j++)
                     {
                         double minus = CosIntegral(m[i] - m[j], Zs[layer], Zs[layer + 1]);
@@ -1150,7 +1153,7 @@ namespace BUS
                 for (int layer = 0; layer <= nlay - 1; layer++)
                 {
                     if (Zs[layer + 1] > Zs[layer])
-                        result[row + 1, layer + 1] = Enumerable.Range(0, eigs).Sum(i => A[i] * SinIntegral(m[i], Zs[layer], Zs[layer + 1])) / (Zs[layer + 1] - Zs[layer]);
+                        result[row + 1, layer + 1] = Enumerable.Range(0, eigs).Sum(i => A[i] * layerSin[layer, i]) / (Zs[layer + 1] - Zs[layer]);
                     else
                         result[row + 1, layer + 1] = Enumerable.Range(0, eigs).Sum(i => A[i] * Math.Sin(m[i] * Zs[layer]));
                 }
