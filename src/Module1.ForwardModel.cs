@@ -11,10 +11,10 @@ namespace BUS
     {
         public static void simplified_b(double[,] dat11, double[,] dat2, double[,] dat3, double[,] dat4, ref double[] res_s, ref double[] res_p)
         {
-            w depths = default;
-            aa segment = default;
+            LayerDepths depths = default;
+            Segment segment = default;
             int lastPoint = default;
-            depths = new w(depths);
+            depths = new LayerDepths(depths);
             // dat11 row 0 holds the layer count and the two creep weighting values. Rows 1 to
             // layerCount hold one layer each.
             int layerCount = (int)Conversion.Int(dat11[0, 0]);
@@ -40,7 +40,7 @@ namespace BUS
             double[] drainRadius = new double[layerCount - 1 + 1];
             double[] smearRatio = new double[layerCount - 1 + 1];
             double[] permeabilityRatio = new double[layerCount - 1 + 1];
-            depths.bj = new double[layerCount + 1];
+            depths.top = new double[layerCount + 1];
             double[] subPrecon;
             double[] stagePrimaryStrain;
             double[] stageSecondaryStrain;
@@ -491,12 +491,12 @@ namespace BUS
                     {
                         for (int layer = 0; layer <= layerCount - 1; layer++)
                         {
-                            // bj holds the depth of the top of each layer, built as a running sum
-                            // of thicknesses. Segment depth ranges are matched against it.
+                            // depths.top holds the depth of the top of each layer, built as a running
+                            // sum of thicknesses. Segment depth ranges are matched against it.
                             if (layer == 0)
-                                depths.bj[layer] = 0d;
+                                depths.top[layer] = 0d;
                             else
-                                depths.bj[layer] = depths.bj[layer - 1] + layerThickness[layer - 1];
+                                depths.top[layer] = depths.top[layer - 1] + layerThickness[layer - 1];
                         }
                     }
 
@@ -539,8 +539,8 @@ namespace BUS
                         // the global drainage type is 2, otherwise 1.
                         for (int seg = 0; seg <= segmentCount; seg++)
                         {
-                            segment = new aa(segment);
-                            segment.bm = depths;
+                            segment = new Segment(segment);
+                            segment.depths = depths;
                             if (seg == segmentCount)
                             {
                                 if (drainageType == 2)
@@ -555,19 +555,19 @@ namespace BUS
 
                             // The segment bounds are pairs: entry 2*seg is the first layer and
                             // entry 2*seg+1 is the last layer, inclusive.
-                            segment.bl = segmentBounds[2 * seg];
+                            segment.firstLayer = segmentBounds[2 * seg];
                             int segEnd = segmentBounds[2 * seg + 1];
-                            var segThickness = layerThickness.Skip(segment.bl).Take(segEnd - segment.bl + 1).ToArray();
-                            var segCvRatio = layerCvRatio.Skip(segment.bl).Take(segEnd - segment.bl + 1).ToArray();
-                            var segChRatio = layerChRatio.Skip(segment.bl).Take(segEnd - segment.bl + 1).ToArray();
-                            var segMvRatio = layerMvRatio.Skip(segment.bl).Take(segEnd - segment.bl + 1).ToArray();
+                            var segThickness = layerThickness.Skip(segment.firstLayer).Take(segEnd - segment.firstLayer + 1).ToArray();
+                            var segCvRatio = layerCvRatio.Skip(segment.firstLayer).Take(segEnd - segment.firstLayer + 1).ToArray();
+                            var segChRatio = layerChRatio.Skip(segment.firstLayer).Take(segEnd - segment.firstLayer + 1).ToArray();
+                            var segMvRatio = layerMvRatio.Skip(segment.firstLayer).Take(segEnd - segment.firstLayer + 1).ToArray();
                             int firstPoint = 0;
                             {
                                 // The first output depth in a segment is the first one at or below
                                 // the segment's top.
                                 for (int k = 0; k <= depthPoints.GetLength(0) - 1; k++)
                                 {
-                                    if (depthPoints[k] >= segment.bm.bj[segment.bl])
+                                    if (depthPoints[k] >= segment.depths.top[segment.firstLayer])
                                     {
                                         firstPoint = k;
                                         break;
@@ -585,9 +585,9 @@ namespace BUS
                                     // takes all remaining depths.
                                     for (int k = 0; k <= depthPoints.GetLength(0) - 1; k++)
                                     {
-                                        if (depthPoints[k] >= segment.bm.bj[segEnd + 1])
+                                        if (depthPoints[k] >= segment.depths.top[segEnd + 1])
                                         {
-                                            lastPoint = depthPoints[k] == segment.bm.bj[segEnd + 1] ? k : k - 1;
+                                            lastPoint = depthPoints[k] == segment.depths.top[segEnd + 1] ? k : k - 1;
                                             break;
                                         }
 
@@ -615,7 +615,7 @@ namespace BUS
                                 }
                                 else
                                 {
-                                    segPoints = depthPoints.Skip(firstPoint).Take(lastPoint - firstPoint + 1).Select(segment.bn).ToArray();
+                                    segPoints = depthPoints.Skip(firstPoint).Take(lastPoint - firstPoint + 1).Select(segment.DepthBelowTop).ToArray();
                                 }
                             }
 
@@ -632,8 +632,8 @@ namespace BUS
                                 // and one column in. Each segment fills only its own layer columns.
                                 for (int row = 0; row <= timePoints.GetLength(0) - 1; row++)
                                 {
-                                    for (int layer = segment.bl; layer <= segEnd; layer++)
-                                        pressureGrid[row, layer] = spectral[row + 1, layer - segment.bl + 1];
+                                    for (int layer = segment.firstLayer; layer <= segEnd; layer++)
+                                        pressureGrid[row, layer] = spectral[row + 1, layer - segment.firstLayer + 1];
                                 }
                             }
 
@@ -996,38 +996,38 @@ namespace BUS
         /// <summary>
         /// The depth of the top of each layer, shared by the segments of simplified_b.
         /// </summary>
-        public sealed class w
+        public sealed class LayerDepths
         {
-            public double[] bj;
+            public double[] top;
 
-            public w(w other)
+            public LayerDepths(LayerDepths other)
             {
                 if (other != null)
-                    bj = other.bj;
+                    top = other.top;
             }
         }
 
         /// <summary>
         /// A segment of simplified_b: the layer depths and the segment's first layer.
         /// </summary>
-        public sealed class aa
+        public sealed class Segment
         {
-            public w bm;
-            public int bl;
+            public LayerDepths depths;
+            public int firstLayer;
 
-            public aa(aa other)
+            public Segment(Segment other)
             {
                 if (other != null)
                 {
-                    bm = other.bm;
-                    bl = other.bl;
+                    depths = other.depths;
+                    firstLayer = other.firstLayer;
                 }
             }
 
             // The depth measured from the top of the segment.
-            public double bn(double depth)
+            public double DepthBelowTop(double depth)
             {
-                return depth - bm.bj[bl];
+                return depth - depths.top[firstLayer];
             }
         }
 
