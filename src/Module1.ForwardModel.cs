@@ -3,7 +3,6 @@ using System.Linq;
 using MathNet.Numerics;
 using MathNet.Numerics.LinearAlgebra;
 using Microsoft.VisualBasic;
-using Microsoft.VisualBasic.CompilerServices;
 
 namespace BUS
 {
@@ -117,8 +116,7 @@ namespace BUS
             double[] segmentDrainage = new double[segmentCount + 1];
             if (segmentCount != 0)
             {
-                int boundLast;
-                boundLast = Conversion.Int(2 * (segmentCount + 1) - 1);
+                int boundLast = 2 * (segmentCount + 1) - 1;
                 for (int k = 0; k <= boundLast; k++)
                     segmentBounds[k] = (int)Math.Round(dat4[5, k]);
             }
@@ -214,8 +212,8 @@ namespace BUS
                             // time strictly positive. The end of the ramp is never earlier than
                             // that first point.
                             times[0] = 0.001;
-                            times[7] = Conversions.ToDouble(Max(rampTime[stage], times[0]));
-                            times[38] = endTime[stage];
+                            times[7] = Max(rampTime[stage], times[0]);
+                            times[lastStep] = endTime[stage];
                         }
                         else
                         {
@@ -224,8 +222,8 @@ namespace BUS
                             // absolute moments as the current stage, so rows can later be summed
                             // across stages.
                             times[0] = 0.001 + startTime[stage] - startTime[prior];
-                            times[7] = Conversions.ToDouble(Max(rampTime[stage] + startTime[stage] - startTime[prior], times[0]));
-                            times[38] = endTime[stage] + startTime[stage] - startTime[prior];
+                            times[7] = Max(rampTime[stage] + startTime[stage] - startTime[prior], times[0]);
+                            times[lastStep] = endTime[stage] + startTime[stage] - startTime[prior];
                         }
 
                         // The time grid has 39 points: 7 equal steps from the first point to the
@@ -234,8 +232,8 @@ namespace BUS
                         // about 2.90 up to 100.
                         if (step < 7 & step > 0)
                             times[step] = times[step - 1] + (times[7] - times[0]) / 7d * 1d;
-                        else if (step > 7 & step < 38)
-                            times[step] = times[step - 1] + (times[38] - times[7]) / 31d * 1d;
+                        else if (step > 7 & step < lastStep)
+                            times[step] = times[step - 1] + (times[lastStep] - times[7]) / 31d * 1d;
 
                         // The load rises linearly during the ramp and then stays constant. For
                         // example, with an increment of 40 and a ramp of 10, time 2.5 gives 10.
@@ -347,7 +345,7 @@ namespace BUS
                                         // the layer's final compressibility, which is used for the
                                         // mv ratios and the time factors.
                                         layerCompressibility[step, layer] = layerSettlement[step, layer] / appliedLoad[step] / thickness[layer];
-                                        if (step == 38)
+                                        if (step == lastStep)
                                         {
                                             stageCompressibility[layer, prior] = layerCompressibility[lastStep, layer];
                                             finalCompressibility[layer] = stageCompressibility[layer, prior];
@@ -482,12 +480,6 @@ namespace BUS
                     else
                         radialFactor = 0d;
 
-                    var layerThickness = thickness;
-                    var layerCvRatio = cvRatio;
-                    var layerChRatio = chRatio;
-                    var layerMvRatio = mvRatio;
-                    var timePoints = times;
-                    var depthPoints = outputDepths;
                     {
                         for (int layer = 0; layer <= layerCount - 1; layer++)
                         {
@@ -496,16 +488,16 @@ namespace BUS
                             if (layer == 0)
                                 depths.top[layer] = 0d;
                             else
-                                depths.top[layer] = depths.top[layer - 1] + layerThickness[layer - 1];
+                                depths.top[layer] = depths.top[layer - 1] + thickness[layer - 1];
                         }
                     }
 
-                    double[,] pressureGrid = new double[timePoints.GetLength(0) + 1, layerCount + depthPoints.GetLength(0) + 1];
+                    double[,] pressureGrid = new double[times.GetLength(0) + 1, layerCount + outputDepths.GetLength(0) + 1];
                     if (double.IsNaN(verticalFactor))
                         verticalFactor = 0d;
                     if (segmentCount == 0)
                     {
-                        var spectral = (double[,])SPECCON(verticalFactor, radialFactor, drainageType, rampTime[prior], termCount, layerThickness, layerCvRatio, layerChRatio, layerMvRatio, timePoints, depthPoints);
+                        var spectral = SPECCON(verticalFactor, radialFactor, drainageType, rampTime[prior], termCount, thickness, cvRatio, chRatio, mvRatio, times, outputDepths);
                         for (int row = 0; row <= spectral.GetLength(0) - 1; row++)
                         {
                             for (int col = 0; col <= spectral.GetLength(1) - 1; col++)
@@ -513,7 +505,7 @@ namespace BUS
                         }
 
                         {
-                            for (int row = 0; row <= timePoints.GetLength(0) - 1; row++)
+                            for (int row = 0; row <= times.GetLength(0) - 1; row++)
                             {
                                 {
                                     // In the single-solve path the solver output is read one row
@@ -557,17 +549,17 @@ namespace BUS
                             // entry 2*seg+1 is the last layer, inclusive.
                             segment.firstLayer = segmentBounds[2 * seg];
                             int segEnd = segmentBounds[2 * seg + 1];
-                            var segThickness = layerThickness.Skip(segment.firstLayer).Take(segEnd - segment.firstLayer + 1).ToArray();
-                            var segCvRatio = layerCvRatio.Skip(segment.firstLayer).Take(segEnd - segment.firstLayer + 1).ToArray();
-                            var segChRatio = layerChRatio.Skip(segment.firstLayer).Take(segEnd - segment.firstLayer + 1).ToArray();
-                            var segMvRatio = layerMvRatio.Skip(segment.firstLayer).Take(segEnd - segment.firstLayer + 1).ToArray();
+                            var segThickness = thickness.Skip(segment.firstLayer).Take(segEnd - segment.firstLayer + 1).ToArray();
+                            var segCvRatio = cvRatio.Skip(segment.firstLayer).Take(segEnd - segment.firstLayer + 1).ToArray();
+                            var segChRatio = chRatio.Skip(segment.firstLayer).Take(segEnd - segment.firstLayer + 1).ToArray();
+                            var segMvRatio = mvRatio.Skip(segment.firstLayer).Take(segEnd - segment.firstLayer + 1).ToArray();
                             int firstPoint = 0;
                             {
                                 // The first output depth in a segment is the first one at or below
                                 // the segment's top.
-                                for (int k = 0; k <= depthPoints.GetLength(0) - 1; k++)
+                                for (int k = 0; k <= outputDepths.GetLength(0) - 1; k++)
                                 {
-                                    if (depthPoints[k] >= segment.depths.top[segment.firstLayer])
+                                    if (outputDepths[k] >= segment.depths.top[segment.firstLayer])
                                     {
                                         firstPoint = k;
                                         break;
@@ -583,11 +575,11 @@ namespace BUS
                                     // The last output depth is the last one above the segment's
                                     // bottom, or the one exactly at the bottom. The final segment
                                     // takes all remaining depths.
-                                    for (int k = 0; k <= depthPoints.GetLength(0) - 1; k++)
+                                    for (int k = 0; k <= outputDepths.GetLength(0) - 1; k++)
                                     {
-                                        if (depthPoints[k] >= segment.depths.top[segEnd + 1])
+                                        if (outputDepths[k] >= segment.depths.top[segEnd + 1])
                                         {
-                                            lastPoint = depthPoints[k] == segment.depths.top[segEnd + 1] ? k : k - 1;
+                                            lastPoint = outputDepths[k] == segment.depths.top[segEnd + 1] ? k : k - 1;
                                             break;
                                         }
 
@@ -596,13 +588,13 @@ namespace BUS
                                 }
                                 else
                                 {
-                                    lastPoint = depthPoints.GetLength(0) - 1;
+                                    lastPoint = outputDepths.GetLength(0) - 1;
                                 }
                             }
 
                             double[] segPoints;
                             if (seg == 0)
-                                segPoints = depthPoints.Skip(firstPoint).Take(lastPoint - firstPoint + 1).ToArray();
+                                segPoints = outputDepths.Skip(firstPoint).Take(lastPoint - firstPoint + 1).ToArray();
                             else
                             {
                                 // In a later segment, a first point of 0 gives a zero-filled point
@@ -615,12 +607,12 @@ namespace BUS
                                 }
                                 else
                                 {
-                                    segPoints = depthPoints.Skip(firstPoint).Take(lastPoint - firstPoint + 1).Select(segment.DepthBelowTop).ToArray();
+                                    segPoints = outputDepths.Skip(firstPoint).Take(lastPoint - firstPoint + 1).Select(segment.DepthBelowTop).ToArray();
                                 }
                             }
 
                             int segLayerCount = segThickness.Length;
-                            var spectral = (double[,])SPECCON(verticalFactor * Math.Pow(totalThickness / segThickness.Sum(), 2d), radialFactor, (int)Math.Round(segmentDrainage[seg]), rampTime[prior], termCount, segThickness, segCvRatio, segChRatio, segMvRatio, timePoints, segPoints);
+                            var spectral = SPECCON(verticalFactor * Math.Pow(totalThickness / segThickness.Sum(), 2d), radialFactor, (int)Math.Round(segmentDrainage[seg]), rampTime[prior], termCount, segThickness, segCvRatio, segChRatio, segMvRatio, times, segPoints);
                             for (int row = 0; row <= spectral.GetLength(0) - 1; row++)
                             {
                                 for (int col = 0; col <= spectral.GetLength(1) - 1; col++)
@@ -630,7 +622,7 @@ namespace BUS
                             {
                                 // As in the single-solve path, the solver output is read one row
                                 // and one column in. Each segment fills only its own layer columns.
-                                for (int row = 0; row <= timePoints.GetLength(0) - 1; row++)
+                                for (int row = 0; row <= times.GetLength(0) - 1; row++)
                                 {
                                     for (int layer = segment.firstLayer; layer <= segEnd; layer++)
                                         pressureGrid[row, layer] = spectral[row + 1, layer - segment.firstLayer + 1];
@@ -639,7 +631,7 @@ namespace BUS
 
                             if (appendPoints == 1)
                             {
-                                for (int row = 0; row <= timePoints.GetLength(0) - 1; row++)
+                                for (int row = 0; row <= times.GetLength(0) - 1; row++)
                                 {
                                     for (int k = 0; k <= Information.UBound(segPoints); k++)
                                     {
@@ -680,7 +672,7 @@ namespace BUS
                             else if (loadIncrement[prior - 1] > 0d)
                                 previousPressure[step, layer] = previousPressure[step, layer] + lastPressure[step, layer];
                             else
-                                previousPressure[step, layer] = Conversions.ToDouble(Max(previousPressure[step, layer] + lastPressure[step, layer], previousPressure[step, layer] + loadIncrement[prior - 1]));
+                                previousPressure[step, layer] = Max(previousPressure[step, layer] + lastPressure[step, layer], previousPressure[step, layer] + loadIncrement[prior - 1]);
                             lastPressure[step, layer] = porePressure[step, layer];
                         }
                     }
@@ -693,8 +685,8 @@ namespace BUS
                             // stage load, clamped to the range 0 to 1. totalDegree includes
                             // pressure carried from earlier stages, and stageDegree covers this
                             // stage only.
-                            totalDegree[step, layer] = Conversions.ToDouble(Max(Conversions.ToDouble(Min(1d - (previousPressure[step, layer] + porePressure[step, layer]) / stageLoad[prior], 1)), 0d));
-                            stageDegree[step, layer] = Conversions.ToDouble(Max(Conversions.ToDouble(Min(1d - porePressure[step, layer] / stageLoad[prior], 1)), 0d));
+                            totalDegree[step, layer] = Max(Min(1d - (previousPressure[step, layer] + porePressure[step, layer]) / stageLoad[prior], 1), 0d);
+                            stageDegree[step, layer] = Max(Min(1d - porePressure[step, layer] / stageLoad[prior], 1), 0d);
                         }
                     }
 
@@ -824,7 +816,7 @@ namespace BUS
                                         creepSettlementRaw[step, sub] = 0d;
                                     }
 
-                                    creepSettlement[step, sub] = Conversions.ToDouble(Max(0d, creepSettlementRaw[step, sub]));
+                                    creepSettlement[step, sub] = Max(0d, creepSettlementRaw[step, sub]);
                                     sub = sub + 1;
                                 }
                             }
@@ -977,18 +969,17 @@ namespace BUS
         }
 
         /// <summary>
-        /// VB-style Min with an untyped result: b only when it is smaller than a, else a.
+        /// VB-style Min: b only when it is smaller than a, else a.
         /// </summary>
-        public static object Min(double a, double b)
+        public static double Min(double a, double b)
         {
             return b < a ? b : a;
         }
 
         /// <summary>
-        /// VB-style Max with an untyped result: b only when it is greater than a, else a, so
-        /// Max(0, NaN) is 0.
+        /// VB-style Max: b only when it is greater than a, else a, so Max(0, NaN) is 0.
         /// </summary>
-        public static object Max(double a, double b)
+        public static double Max(double a, double b)
         {
             return b > a ? b : a;
         }
@@ -1085,7 +1076,7 @@ namespace BUS
         /// each layer (u at its depth for a layer of zero thickness), the average u over the whole
         /// depth, u at each depth z, and a spare column.
         /// </summary>
-        public static object SPECCON(double dTv, double dTh, int drn, double tc, int neig, double[] h, double[] kv, double[] kh, double[] mv, double[] t, double[] z)
+        public static double[,] SPECCON(double dTv, double dTh, int drn, double tc, int neig, double[] h, double[] kv, double[] kh, double[] mv, double[] t, double[] z)
         {
             Module1.dTv = dTv;
             Module1.dTh = dTh;

@@ -608,7 +608,7 @@ namespace BUS
                                     un_un[0, k] = sample[k] - 1d + 2d * generator_uni(0d, 1d);
                                     v = Math.Exp(-0.5 * Math.Pow(un_un[0, k], 2d));
                                     g_x = Math.Exp(-0.5 * Math.Pow(sample[k], 2d));
-                                    alpha = Conversions.ToDouble(Min(1, v / g_x));
+                                    alpha = Min(1, v / g_x);
                                     u = generator_uni(0d, 1d);
                                     if (!(u < alpha))
                                         un_un[0, k] = sample[k];

@@ -93,7 +93,7 @@ namespace BUS.Tests
 
         private static double[,] Speccon(double dTv, double dTh, int drn, double tc, double t, double z)
         {
-            return (double[,])Module1.SPECCON(dTv, dTh, drn, tc, 20, new[] { 1d }, new[] { 1d }, new[] { 1d }, new[] { 1d }, new[] { t }, new[] { z });
+            return Module1.SPECCON(dTv, dTh, drn, tc, 20, new[] { 1d }, new[] { 1d }, new[] { 1d }, new[] { 1d }, new[] { t }, new[] { z });
         }
 
         [Fact]
@@ -119,7 +119,7 @@ namespace BUS.Tests
             Assert.Equal(0.664, Speccon(1, 0, 1, 0.2, 0.2, 1)[1, 1], 3);
 
             // A layer of zero thickness reports u at its depth.
-            double[,] layered = (double[,])Module1.SPECCON(1, 0, 1, 0, 20, new[] { 0.5, 0, 0.5 }, new[] { 1d, 0, 1d },
+            double[,] layered = Module1.SPECCON(1, 0, 1, 0, 20, new[] { 0.5, 0, 0.5 }, new[] { 1d, 0, 1d },
                 new[] { double.NaN, 0, 0 }, new[] { 1d, 0, 1d }, new[] { 0.2 }, new[] { 0.5 });
             Assert.Equal(layered[1, 5], layered[1, 2], 9);
             Assert.Equal(0.496, layered[1, 4], 3);
