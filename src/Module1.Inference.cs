@@ -5,7 +5,6 @@ using Microsoft.VisualBasic.CompilerServices;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Runtime.CompilerServices;
 
 namespace BUS
 {
@@ -682,35 +681,33 @@ namespace BUS
         {
             double a = -10.0;
             double b = 60.0;
-            double num = default(double);
-            double num3;
-            if (Conversions.ToBoolean(Operators.ConditionalCompareObjectLess(Operators.MultiplyObject((object)(Module1.Ffun(RuntimeHelpers.GetObjectValue(a), RuntimeHelpers.GetObjectValue(mu), RuntimeHelpers.GetObjectValue(sigma))), (object)(Module1.Ffun(RuntimeHelpers.GetObjectValue(b), RuntimeHelpers.GetObjectValue(mu), RuntimeHelpers.GetObjectValue(sigma)))), (object)0, false)))
+            double mid = default(double);
+            if (Module1.Ffun(a, mu, sigma) * Module1.Ffun(b, mu, sigma) < 0)
             {
                 while (System.Math.Abs(b - a) > 1E-05)
                 {
-                    num = (a + b) / 2.0;
-                    object obj = Module1.Ffun(RuntimeHelpers.GetObjectValue(num), RuntimeHelpers.GetObjectValue(mu), RuntimeHelpers.GetObjectValue(sigma));
-                    if (Conversions.ToBoolean(Operators.ConditionalCompareObjectEqual(RuntimeHelpers.GetObjectValue(obj), (object)0, false)))
+                    mid = (a + b) / 2.0;
+                    double fMid = Module1.Ffun(mid, mu, sigma);
+                    if (fMid == 0)
                     {
                         break;
                     }
-                    if (Conversions.ToBoolean(Operators.ConditionalCompareObjectLess(Operators.MultiplyObject(RuntimeHelpers.GetObjectValue(Module1.Ffun(RuntimeHelpers.GetObjectValue(a), RuntimeHelpers.GetObjectValue(mu), RuntimeHelpers.GetObjectValue(sigma))), RuntimeHelpers.GetObjectValue(obj)), (object)0, false)))
+                    if (Module1.Ffun(a, mu, sigma) * fMid < 0)
                     {
-                        b = num;
+                        b = mid;
                     }
-                    if (Conversions.ToBoolean(Operators.ConditionalCompareObjectGreater(Operators.MultiplyObject(RuntimeHelpers.GetObjectValue(Module1.Ffun(RuntimeHelpers.GetObjectValue(a), RuntimeHelpers.GetObjectValue(mu), RuntimeHelpers.GetObjectValue(sigma))), RuntimeHelpers.GetObjectValue(obj)), (object)0, false)))
+                    if (Module1.Ffun(a, mu, sigma) * fMid > 0)
                     {
-                        a = num;
+                        a = mid;
                     }
                 }
-                num3 = num;
             }
             else
             {
                 System.Console.WriteLine("please reset the initial bounds for solving the nonlinear equation");
                 return;
             }
-            k = num3;
+            k = mid;
             u = mu / Gamma(1.0 - 1.0 / k);
         }
 
@@ -718,12 +715,9 @@ namespace BUS
         /// Fréchet squared coefficient of variation for shape k, Γ(1 − 2/k)/Γ(1 − 1/k)² − 1, minus
         /// (sigma/mu)².
         /// </summary>
-        public static object Ffun(object k, object mu, object sigma)
+        public static double Ffun(double k, double mu, double sigma)
         {
-            object result;
-            double num4 = Conversions.ToDouble(Operators.SubtractObject(Gamma(Conversions.ToDouble(Operators.SubtractObject(1L, Operators.DivideObject(2, k)))) / System.Math.Pow(Gamma(Conversions.ToDouble(Operators.SubtractObject(1L, Operators.DivideObject(1L, k)))), 2.0) - 1.0, Operators.ExponentObject(Operators.DivideObject(sigma, mu), 2)));
-            result = num4;
-            return result;
+            return Gamma(1.0 - 2.0 / k) / System.Math.Pow(Gamma(1.0 - 1.0 / k), 2.0) - 1.0 - System.Math.Pow(sigma / mu, 2.0);
         }
         /// <summary>
         /// Bisection for the Weibull shape in [1, 60], so that Wfun = 0. The scale then follows
@@ -733,35 +727,33 @@ namespace BUS
         {
             double a = 1.0;
             double b = 60.0;
-            double num = default(double);
-            double num3;
-            if (Conversions.ToBoolean(Operators.ConditionalCompareObjectLess(Operators.MultiplyObject(RuntimeHelpers.GetObjectValue(Module1.Wfun(a, mu, sigma)), RuntimeHelpers.GetObjectValue(Module1.Wfun(b, mu, sigma))), (object)0, false)))
+            double mid = default(double);
+            if (Module1.Wfun(a, mu, sigma) * Module1.Wfun(b, mu, sigma) < 0)
             {
                 while (System.Math.Abs(b - a) > 1E-05)
                 {
-                    num = (a + b) / 2.0;
-                    object obj = Module1.Wfun(num, mu, sigma);
-                    if (Conversions.ToBoolean(Operators.ConditionalCompareObjectEqual(RuntimeHelpers.GetObjectValue(obj), (object)0, false)))
+                    mid = (a + b) / 2.0;
+                    double fMid = Module1.Wfun(mid, mu, sigma);
+                    if (fMid == 0)
                     {
                         break;
                     }
-                    if (Conversions.ToBoolean(Operators.ConditionalCompareObjectLess(Operators.MultiplyObject(RuntimeHelpers.GetObjectValue(Module1.Wfun(a, mu, sigma)), RuntimeHelpers.GetObjectValue(obj)), (object)0, false)))
+                    if (Module1.Wfun(a, mu, sigma) * fMid < 0)
                     {
-                        b = num;
+                        b = mid;
                     }
-                    if (Conversions.ToBoolean(Operators.ConditionalCompareObjectGreater(Operators.MultiplyObject(RuntimeHelpers.GetObjectValue(Module1.Wfun(a, mu, sigma)), RuntimeHelpers.GetObjectValue(obj)), (object)0, false)))
+                    if (Module1.Wfun(a, mu, sigma) * fMid > 0)
                     {
-                        a = num;
+                        a = mid;
                     }
                 }
-                num3 = num;
             }
             else
             {
                 System.Console.WriteLine("please reset the initial bounds for solving the nonlinear equation");
                 return;
             }
-            k = num3;
+            k = mid;
             u = mu / Gamma(1.0 + 1.0 / k);
         }
 
@@ -769,10 +761,9 @@ namespace BUS
         /// Weibull squared coefficient of variation for shape k, minus the target (sigma/mu)². It
         /// decreases as k grows.
         /// </summary>
-        public static object Wfun(double k, double mu, double sigma)
+        public static double Wfun(double k, double mu, double sigma)
         {
-            double num4 = Gamma(1.0 + 2.0 / k) / System.Math.Pow(Gamma(1.0 + 1.0 / k), 2.0) - 1.0 - System.Math.Pow(sigma / mu, 2.0);
-            return num4;
+            return Gamma(1.0 + 2.0 / k) / System.Math.Pow(Gamma(1.0 + 1.0 / k), 2.0) - 1.0 - System.Math.Pow(sigma / mu, 2.0);
         }
 
         public static void Pfun_failure(double level, double[,] u)
