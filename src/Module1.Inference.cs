@@ -550,100 +550,71 @@ namespace BUS
         /// </summary>
         public static double utoz(double u, double mu, double sigma, double distri)
         {
-            double num = u;
             double utoz = default(double);
-            double Log;
-            double num2;
-            double num3;
-            double alfa;
-            double u2;
-            double num4;
-            double alfa2;
-            double u3;
-            double c;
-            double zeta;
-            double num5;
-            double zeta2;
-            double zeta4;
             double w = default(double);
             double k = default(double);
-            double zeta3;
-            double k2;
-            double w2;
             if (distri == 1d)
             {
-                utoz = mu + sigma * num;
+                utoz = mu + sigma * u;
             }
             else
             if (distri == 2d)
             {
                 // Lognormal parameters come from the mean and the standard deviation. For mu = 1
                 // and sigma = 0.1, u = 0 maps to exp(−0.5·ln 1.01) ≈ 0.995.
-                Log = Math.Log(mu) - 0.5 * Math.Log(1.0 + Math.Pow(sigma / mu, 2.0));
-                num2 = Math.Sqrt(Math.Log(Math.Pow(sigma / mu, 2d) + 1.0));
-                utoz = Math.Exp(num * num2 + Log);
+                double lambda = Math.Log(mu) - 0.5 * Math.Log(1.0 + Math.Pow(sigma / mu, 2.0));
+                double zeta = Math.Sqrt(Math.Log(Math.Pow(sigma / mu, 2d) + 1.0));
+                utoz = Math.Exp(u * zeta + lambda);
             }
             else
             if (distri == 3d)
             {
                 // This is the Gumbel scale π/(√6·σ), and 0.5772156649 is the Euler–Mascheroni
                 // constant that shifts the mode to match the mean.
-                num3 = 3.141592653589793 / (Math.Sqrt(6.0) * sigma);
-                alfa = mu - 0.5772156649 / num3;
-                utoz = alfa - Math.Log(-Math.Log(ExcelFunctions.NormSDist(num))) / num3;
+                double alfa = Math.PI / (Math.Sqrt(6.0) * sigma);
+                double mode = mu - 0.5772156649 / alfa;
+                utoz = mode - Math.Log(-Math.Log(ExcelFunctions.NormSDist(u))) / alfa;
             }
             else
             if (distri == 4.0)
             {
-                u2 = 3.141592653589793 / (Math.Sqrt(6.0) * sigma);
-                num4 = mu + 0.5772156649 / u2;
-                alfa2 = num4;
-                utoz = alfa2 + Math.Log(-Math.Log(1.0 - ExcelFunctions.NormSDist(num))) / u2;
+                double alfa = Math.PI / (Math.Sqrt(6.0) * sigma);
+                double mode = mu + 0.5772156649 / alfa;
+                utoz = mode + Math.Log(-Math.Log(1.0 - ExcelFunctions.NormSDist(u))) / alfa;
             }
             else
             if (distri == 5d)
             {
-                u3 = mu;
-                c = sigma;
-                alfa2 = u3;
-                zeta = c;
-                utoz = ExcelFunctions.NormSDist(num) * (zeta - alfa2) + alfa2;
+                utoz = ExcelFunctions.NormSDist(u) * (sigma - mu) + mu;
             }
             else
             if (distri == 6d)
             {
-                num5 = 1.0 / sigma;
-                zeta2 = num5;
-                num3 = zeta2;
-                alfa = mu - 1.0 / num3;
-                utoz = alfa - Math.Log(1.0 - ExcelFunctions.NormSDist(num)) / num3;
+                double rate = 1.0 / sigma;
+                double shift = mu - 1.0 / rate;
+                utoz = shift - Math.Log(1.0 - ExcelFunctions.NormSDist(u)) / rate;
             }
             else
             if (distri == 7d)
             {
-                zeta4 = Math.Pow(mu / sigma, 2.0);
+                k = Math.Pow(mu / sigma, 2.0);
                 w = Math.Pow(sigma, 2.0) / mu;
-                k = zeta4;
-                zeta3 = w;
                 // This is a cubic transform of u with k = (mu/sigma)² and scale sigma²/mu, so the
                 // result has mean k·scale = mu.
-                utoz = k * zeta3 * Math.Pow(num * Math.Pow(0.1111111111111111 / k, 0.5) + 1.0 - 0.1111111111111111 / k, 3.0);
+                utoz = k * w * Math.Pow(u * Math.Pow(0.1111111111111111 / k, 0.5) + 1.0 - 0.1111111111111111 / k, 3.0);
             }
             else
             if (distri == 8d)
             {
-                k2 = sigma;
-                w2 = mu;
-                zeta3 = k2 / 0.6551363775620336;
-                alfa = w2 - k2 * 1.9130583802711008;
-                u2 = -2.0 * Math.Log(1.0 - ExcelFunctions.NormSDist(num));
-                utoz = alfa + zeta3 * Math.Pow(u2, 0.5);
+                double scale = sigma / 0.6551363775620336;
+                double shift = mu - sigma * 1.9130583802711008;
+                double r = -2.0 * Math.Log(1.0 - ExcelFunctions.NormSDist(u));
+                utoz = shift + scale * Math.Pow(r, 0.5);
             }
             else
             if (distri == 9d)
             {
-                u3 = mu;
-                utoz = u3 * Math.Pow(num * Math.Pow(0.2222222222222222 / u3, 0.5) + 1.0 - 0.2222222222222222 / u3, 3.0);
+                utoz = mu * Math.Pow(u * Math.Pow(0.2222222222222222 / mu, 0.5) + 1.0 - 0.2222222222222222 / mu, 3.0);
             }
             else
             if (distri == 10d)
@@ -651,23 +622,15 @@ namespace BUS
                 // Frechet solves for the shape k and the scale w. If the bracket fails, k and w
                 // keep their previous values.
                 Module1.Frechet(mu, sigma, ref k, ref w);
-                zeta3 = k;
-                alfa = w;
-                k = zeta3;
-                w = alfa;
-                utoz = w / Math.Pow(-Math.Log(ExcelFunctions.NormSDist(num)), 1.0 / k);
+                utoz = w / Math.Pow(-Math.Log(ExcelFunctions.NormSDist(u)), 1.0 / k);
             }
             else
             if (distri == 11d)
             {
                 Module1.Weibull(mu, sigma, ref k, ref w);
-                zeta3 = k;
-                alfa = w;
-                Log = 0.0;
-                k = zeta3;
-                w = alfa;
-                zeta2 = Math.Pow(-Math.Log(1.0 - ExcelFunctions.NormSDist(num)), 1.0 / k);
-                utoz = Log + (w - Log) * zeta2;
+                double lowerBound = 0.0;
+                double z = Math.Pow(-Math.Log(1.0 - ExcelFunctions.NormSDist(u)), 1.0 / k);
+                utoz = lowerBound + (w - lowerBound) * z;
             }
             return utoz;
         }
