@@ -5,18 +5,18 @@ namespace BUS
 {
     internal static partial class Module1
     {
-        private static Random af;
+        private static Random uniformGenerator;
 
         public static double generator_uni(double Lbound, double ubound)
         {
             double generator_uniRet;
             // One Random is created lazily and shared by all calls, so successive draws form a
             // single sequence.
-            if (af == null)
-                af = new Random();
+            if (uniformGenerator == null)
+                uniformGenerator = new Random();
 
             // NextDouble is in [0, 1), so the result lies in [Lbound, ubound).
-            generator_uniRet = Lbound + (ubound - Lbound) * af.NextDouble();
+            generator_uniRet = Lbound + (ubound - Lbound) * uniformGenerator.NextDouble();
 
             return generator_uniRet;
         }

@@ -169,17 +169,15 @@ namespace BUS
         /// </summary>
         public static double FindLargest(double[] arr)
         {
-            double num = arr[0];
-            double[] array = arr;
-            for (int i = 0; i < array.Length; i = checked(i + 1))
+            double largest = arr[0];
+            for (int i = 0; i < arr.Length; i = checked(i + 1))
             {
-                double num2 = (double)array[i];
-                if (num2 > num)
+                if (arr[i] > largest)
                 {
-                    num = num2;
+                    largest = arr[i];
                 }
             }
-            return num;
+            return largest;
         }
         public static double prob_fun(double my_limit)
         {
@@ -371,7 +369,7 @@ namespace BUS
             {
                 int endj = checked(u.GetLength(1) - 2);
                 for (int j = 0; j <= endj; j = checked(j + 1))
-                    U2[i, j] = Module1.utoz(u[i, j], Module1.mu[j], Module1.sigma[j], Conversions.ToDouble(Module1.distri[j]));
+                    U2[i, j] = Module1.utoz(u[i, j], Module1.mu[j], Module1.sigma[j], Module1.distri[j]);
             }
 
             likelihood(U2);
@@ -882,8 +880,8 @@ namespace BUS
         //lbound is how many columns you want
         {
             // The generator is created once and reused on later calls.
-            if (ad == null)
-                ad = new Random();
+            if (integerGenerator == null)
+                integerGenerator = new Random();
             double res;
             double[,] return_arr = new double[checked(ubound - 1 + 1), checked(Lbound - 1 + 1)];
             int end = checked(ubound - 1);
@@ -893,14 +891,14 @@ namespace BUS
                 for (int i = 0; i <= end2; i = checked(i + 1))
                 {
                     // Random.Next excludes its upper bound, so max + 1 makes max a possible value.
-                    res = ad.Next(min, checked(max + 1));
+                    res = integerGenerator.Next(min, checked(max + 1));
                     return_arr[j, i] = res;
                 }
             }
             return return_arr;
         }
 
-        private static Random ad;
+        private static Random integerGenerator;
 
         /// <summary>
         /// Element-wise a − b.
