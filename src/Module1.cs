@@ -107,15 +107,15 @@ namespace BUS
 
             currentDirectory = Directory.GetCurrentDirectory();
 
-            int n_v;                                                           // Number of random variables
-            double t_infil;
-            double t_dur;
+            int n_v;                                                           // Number of layers, and of lines in each block of bus.txt
+            double weightFactor;
+            double weightExponent;
 
             string strTemp = dat1File.ReadLine();
             string[] Tmp2 = Regex.Split(strTemp.Trim(), @"\s+");
             n_v = Convert.ToInt32(Tmp2[0]);
-            t_infil = Convert.ToDouble(Tmp2[1]);
-            t_dur = Convert.ToDouble(Tmp2[2]);
+            weightFactor = Convert.ToDouble(Tmp2[1]);
+            weightExponent = Convert.ToDouble(Tmp2[2]);
 
             double[] mu_h = new double[n_v]; // Define the arrays
             double[] f0 = new double[n_v + 1];
@@ -189,9 +189,9 @@ namespace BUS
 
             strTemp = dat3File.ReadLine();
             Tmp2 = Regex.Split(strTemp.Trim(), @"\s+");
-            int m = (int)Math.Round(Convert.ToDouble(Tmp2[0]));
-            int drn = (int)Convert.ToInt64(Tmp2[1]);
-            double tc = Convert.ToDouble(Tmp2[2]);
+            int termCount = (int)Math.Round(Convert.ToDouble(Tmp2[0]));
+            int drainageType = (int)Convert.ToInt64(Tmp2[1]);
+            double waterWeight = Convert.ToDouble(Tmp2[2]);
 
             for (int i = 0, loopTo3 = n_v - 1; i <= loopTo3; i++)
             {
