@@ -274,14 +274,14 @@ namespace BUS
                         }
                         expanded_g.AddRange(gSeed);
 
-                        int block_m_lpus_one = 0;
+                        int chain = 0;
 
                         // The loop ends on a store step, so the last moves are never evaluated and
                         // the next level starts from exactly the stored states.
                         if (!(expanded_samples.Count < Sample_ns))
                         {
-                            Array.Clear(Seed, block_m_lpus_one, Seed.Length);
-                            Array.Clear(gSeed, block_m_lpus_one, gSeed.Length);
+                            Array.Clear(Seed, chain, Seed.Length);
+                            Array.Clear(gSeed, chain, gSeed.Length);
                             stop_inner = 1;
                             break;
                         }
@@ -324,19 +324,19 @@ namespace BUS
                             {
                                 int kmax3 = varLen;
                                 for (int k = 0; k <= kmax3; k = checked(k + 1))
-                                    Seed[block_m_lpus_one, k] = Samples[0, k];
+                                    Seed[chain, k] = Samples[0, k];
                                 // This adds level_g back, so it stores the same value as g_new[0].
-                                gSeed[block_m_lpus_one] = num + level_g;
+                                gSeed[chain] = num + level_g;
                             }
                             else
                             {
                                 int kmax3 = varLen;
                                 for (int k = 0; k <= kmax3; k = checked(k + 1))
-                                    Seed[block_m_lpus_one, k] = u[k];
-                                gSeed[block_m_lpus_one] = v;
+                                    Seed[chain, k] = u[k];
+                                gSeed[chain] = v;
                             }
 
-                            block_m_lpus_one = checked(block_m_lpus_one + 1);
+                            chain = checked(chain + 1);
                         }
                     }
 
@@ -411,7 +411,7 @@ namespace BUS
 
             double[] SeedA = new double[checked(varLen + 1)];
             double[,] ustar = new double[1, checked(varLen + 1)];
-            double SeedType;
+            double gSeedA;
 
             // Reseeds VB's generator with a fixed argument before any proposals are drawn.
             Microsoft.VisualBasic.VBMath.Randomize(1d);
@@ -446,7 +446,7 @@ namespace BUS
                         int kmax2 = varLen;
                         for (int k = 0; k <= kmax2; k = checked(k + 1))
                             SeedA[k] = Seed_1[mmm2, k];
-                        SeedType = gSeed_1[mmm2];
+                        gSeedA = gSeed_1[mmm2];
 
                         int kmax3 = varLen;
                         for (int k = 0; k <= kmax3; k = checked(k + 1))
@@ -483,7 +483,7 @@ namespace BUS
                             int kmax4 = varLen;
                             for (int ck = 0; ck <= kmax4; ck = checked(ck + 1))
                                 Seed_1[block, ck] = SeedA[ck];
-                            gSeed_1[block] = SeedType;
+                            gSeed_1[block] = gSeedA;
                         }
                         block = checked(block + 1);
                     }
@@ -502,13 +502,13 @@ namespace BUS
         /// </summary>
         public static void COV_lower(int ite, int n_l, double psub, double[] g, double pf0, ref double gamma, ref double COV)
         {
-            int adress = checked((int)Math.Round(n_l * psub));
-            int adress2 = checked((int)Math.Round(1d / psub));
+            int chainCount = checked((int)Math.Round(n_l * psub));
+            int chainLength = checked((int)Math.Round(1d / psub));
             double[] g_sorted = (double[])g.Clone();
             Array.Sort(g_sorted);
             // The threshold is the midpoint of the ascending-sorted values at ranks
             // round(n_l·psub) − 1 and round(n_l·psub), so n_l·psub must be at least 1.
-            double num = (g_sorted[checked((int)Math.Round(n_l * psub))] + g_sorted[checked((int)Math.Round(n_l * psub - 1d))]) / 2d;
+            double threshold = (g_sorted[checked((int)Math.Round(n_l * psub))] + g_sorted[checked((int)Math.Round(n_l * psub - 1d))]) / 2d;
             if (ite == 1)
             {
                 COV = Math.Sqrt((1d - psub) / (psub * n_l));
@@ -517,26 +517,26 @@ namespace BUS
             else
             {
                 // g is read as round(n_l·psub) chains of length round(1/psub) stored one after
-                // another. Element k of chain j sits at j·adress2 + k − 1.
-                var List = new System.Collections.Generic.List<double>();
-                var num3 = checked((int)Math.Round(1d / psub - 1d));
-                for (int i = 0; i <= num3; i = checked(i + 1))
+                // another. Element k of chain j sits at j·chainLength + k − 1.
+                var correlation = new System.Collections.Generic.List<double>();
+                var lagLast = checked((int)Math.Round(1d / psub - 1d));
+                for (int i = 0; i <= lagLast; i = checked(i + 1))
                 {
-                    int num4 = 0;
-                    double adress10;
-                    int adress5 = checked(adress - 1);
-                    for (int j = 0; j <= adress5; j = checked(j + 1))
+                    int hits = 0;
+                    double covariance;
+                    int chainLast = checked(chainCount - 1);
+                    for (int j = 0; j <= chainLast; j = checked(j + 1))
                     {
-                        var adress6 = checked((int)Math.Round(1d / psub - i));
-                        for (int k = 1; k <= adress6; k = checked(k + 1))
-                            num4 = checked(num4 + Module1.Heaviside(num - g[j * adress2 + k - 1]) * Module1.Heaviside(num - g[j * adress2 + k + i - 1]));
+                        var stepLast = checked((int)Math.Round(1d / psub - i));
+                        for (int k = 1; k <= stepLast; k = checked(k + 1))
+                            hits = checked(hits + Module1.Heaviside(threshold - g[j * chainLength + k - 1]) * Module1.Heaviside(threshold - g[j * chainLength + k + i - 1]));
                     }
-                    adress10 = 1d / checked(n_l - i * adress) * num4 - Math.Pow(pf0, 2d);
-                    List.Add((1d - i * psub) * adress10 / (pf0 * (1d - pf0)));
+                    covariance = 1d / checked(n_l - i * chainCount) * hits - Math.Pow(pf0, 2d);
+                    correlation.Add((1d - i * psub) * covariance / (pf0 * (1d - pf0)));
                 }
                 // Lag 0 is skipped. Gamma is twice the sum over lags 1 to round(1/psub − 1), which
                 // inflates the independent-sample COV in the next line.
-                gamma = 2d * List.Skip(1).Sum();
+                gamma = 2d * correlation.Skip(1).Sum();
                 COV = Math.Sqrt((1d - pf0) * (1d + gamma) / (pf0 * n_l));
             }
         }
